@@ -517,10 +517,10 @@ namespace Torritix.Remediation.Agent.Plugin.Rules
         {
             _log.Info("ProcessRulesDownloadResponse - Server indicated a successful rules download");
             
-            // Cancellation is only logged; processing continues to the end.
             if (_tokenSource.Token.IsCancellationRequested)
             {
                 _log.Warning("ProcessRulesDownloadResponse - Cancellation of processing has been requested. Aborting work unit processing...");
+                return;
             }
 
             // A null Data in the response throws here. A missing Rules list is treated as an empty
