@@ -523,9 +523,8 @@ namespace Torritix.Remediation.Agent.Plugin.Rules
                 return;
             }
 
-            // A null Data in the response throws here. A missing Rules list is treated as an empty
-            // rule set.
-            List<RemediationRule> downloadedRules = JsonConvert.DeserializeObject<DownloadRulesResponse>(response.Content)?.Data.Rules;
+            // A missing Data object or Rules list is treated as an empty rule set.
+            List<RemediationRule> downloadedRules = JsonConvert.DeserializeObject<DownloadRulesResponse>(response.Content)?.Data?.Rules;
             
             if (downloadedRules is null)
             {

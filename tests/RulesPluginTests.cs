@@ -113,6 +113,7 @@ namespace Torritix.Remediation.Agent.Plugin.Rules.Tests
                 new RestResponse { Content = "{\"data\":{\"rules\":[{\"rule\":{\"type\":5}}]}}" }));
             Assert.Null(host.CachedRow());
 
+            host.Plugin.ProcessRulesDownloadResponse(new RestResponse { Content = "{}" });
             host.Plugin.ProcessRulesDownloadResponse(new RestResponse { Content = "{\"data\":{}}" });
             Assert.NotNull(host.CachedRow());
             Assert.Empty(host.PowerShell.Received.Concat(host.Telemetry.Received));
