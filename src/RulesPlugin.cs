@@ -23,8 +23,7 @@ namespace Torritix.Remediation.Agent.Plugin.Rules
     using SQLite;
     using NJsonSchema;
     using RestSharp;
-    using Data = Torritix.Remediation.Agent.Common.DataModels;
-    using rp = Torritix.Remediation.Agent.Plugin.Rules.RestDataModel;
+    using Torritix.Remediation.Agent.Plugin.Rules.RestDataModel;
 
     /// <summary>
     /// Defines an agent plugin that handles the download, cache and distribution of rules to plugins
@@ -335,9 +334,9 @@ namespace Torritix.Remediation.Agent.Plugin.Rules
             _log.Trace("CreateSqliteRulesDb - Creating rules database tables...");
             // This creates the table only if it is missing; an existing table and its rows are
             // kept.
-            _rulesCacheDbMgr.CreateTable<Torritix.Remediation.Agent.Plugin.Rules.RestDataModel.RulesDBO>();
+            _rulesCacheDbMgr.CreateTable<RulesDBO>();
 
-            List<SQLiteConnection.ColumnInfo> columnResult = _rulesCacheDbMgr.GetTableInfo(nameof(Torritix.Remediation.Agent.Plugin.Rules.RestDataModel.RulesDBO));
+            List<SQLiteConnection.ColumnInfo> columnResult = _rulesCacheDbMgr.GetTableInfo(nameof(RulesDBO));
             foreach (SQLiteConnection.ColumnInfo columnInfo in columnResult)
             {
                 _log.Trace($"{nameof(CreateSqliteRulesDb)} " 
@@ -358,7 +357,7 @@ namespace Torritix.Remediation.Agent.Plugin.Rules
                 // do not take it.
                 lock (_syncObj)
                 {
-                    int rowsRemoved = _rulesCacheDbMgr.DeleteAll<rp.RulesDBO>();
+                    int rowsRemoved = _rulesCacheDbMgr.DeleteAll<RulesDBO>();
                     _log.Trace($"{nameof(ReinitializeDatabase)} Removed {rowsRemoved} items from the Rules Db");
                 }
 
@@ -570,7 +569,7 @@ namespace Torritix.Remediation.Agent.Plugin.Rules
 
             // The key is fixed, so each download overwrites the single cached row instead of
             // adding a new one.
-            rp.RulesDBO rulesDbo = new rp.RulesDBO
+            RulesDBO rulesDbo = new RulesDBO
             {
                 RulesDataManager = rulesDataManagerJson,
                 PluginIdentifier = Resources.RulesPolicyDcfIdentifierSuffix
