@@ -17,5 +17,5 @@ public class RulesDataManager
     /// <summary>
     /// Gets or sets the policy.
     /// </summary>
-    public RulesPolicy? Policy { get; set; }
+    public RulesPolicy Policy { get; set; }
 }
