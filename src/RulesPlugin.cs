@@ -445,10 +445,8 @@ namespace Torritix.Remediation.Agent.Plugin.Rules
             {
                 // Objects that are not PluginPolicy leave isValidSchema false, so they are
                 // rejected with the exception below instead of being skipped.
-                if (newPolicy as Torritix.Remediation.Agent.Common.DataModels.PluginPolicy != null)
+                if (newPolicy is Torritix.Remediation.Agent.Common.DataModels.PluginPolicy policy)
                 {
-                    Torritix.Remediation.Agent.Common.DataModels.PluginPolicy policy =
-                    newPolicy as Torritix.Remediation.Agent.Common.DataModels.PluginPolicy;
                     JsonSchema schema;
                     // The schema is chosen by the policy type name and the policy's version, so
                     // each policy version is checked against its own schema.
